@@ -61,7 +61,7 @@ namespace SerialPortWPF.Pages
         }
 
         /// <summary>
-        /// Print a single row — loads the report PDF bytes and opens them in ReportViewerPage;
+        /// Print a single row — loads the report PDF bytes and opens them in ReportViewerWindow;
         /// falls back to the report URL when no PDF is returned.
         /// </summary>
         private async void BTN_PrintRow_Click(object sender, RoutedEventArgs e)
@@ -79,7 +79,7 @@ namespace SerialPortWPF.Pages
 
                 if (bytes != null && bytes.Length > 0)
                 {
-                    NavigationService.Navigate(new ReportViewerPage(bytes, this));
+                    new Windows.ReportViewerWindow(bytes) { Owner = Window.GetWindow(this) }.ShowDialog();
                 }
                 else if (!string.IsNullOrEmpty(row.ReportUrl)
                          && Uri.TryCreate(row.ReportUrl, UriKind.Absolute, out var reportUri)

@@ -37,7 +37,7 @@ namespace SerialPortWPF.Pages
             await LoadDataAsync();
         }
 
-        // Print: load PDF bytes → ReportViewerPage
+        // Print: load PDF bytes → ReportViewerWindow
         private async void BTN_Print_Click(object sender, RoutedEventArgs e)
         {
             LOADING_Overlay.Visibility = Visibility.Visible;
@@ -50,7 +50,7 @@ namespace SerialPortWPF.Pages
                         MessageBoxButton.OK, MessageBoxImage.Warning);
                     return;
                 }
-                NavigationService.Navigate(new ReportViewerPage(bytes, this));
+                new Windows.ReportViewerWindow(bytes) { Owner = Window.GetWindow(this) }.ShowDialog();
             }
             catch (Exception ex)
             {

@@ -354,6 +354,7 @@ namespace SerialPortWPF.Services
             GetAsync<bool>("api/uc/SaveStock", new Dictionary<string, string>
             {
                 ["centre"] = centre,
+                ["date"]   = date.ToString("dd/MM/yyyy"),
                 ["qte"]    = qte.ToString(System.Globalization.CultureInfo.InvariantCulture)
             });
 

@@ -1,0 +1,6 @@
+namespace SerialPortWPF.Models
+{
+    public class SaveLivraisonResult
+    {
+    }
+}
