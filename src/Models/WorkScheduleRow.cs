@@ -14,7 +14,7 @@ namespace SerialPortWPF.Models
         /// an end earlier than the start runs past midnight.</summary>
         public bool IsCurrentlyActive() => IsActiveAt(DateTime.Now);
 
-        internal bool IsActiveAt(DateTime now)
+        public bool IsActiveAt(DateTime now)
         {
             if (!TimeSpan.TryParse(HeureDebut ?? "", CultureInfo.InvariantCulture, out var start) ||
                 !TimeSpan.TryParse(HeureFin ?? "", CultureInfo.InvariantCulture, out var end))
