@@ -3,6 +3,7 @@
 // seed data in data.json, and keeps what it is sent in memory while it runs.
 using System;
 using System.IO;
+using System.Threading;
 
 namespace ApiServer
 {
@@ -14,8 +15,8 @@ namespace ApiServer
             string data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data.json");
             using (StubServer.Start(prefix, data))
             {
-                Console.WriteLine("Stand-in for the central server, listening on " + prefix + " (Enter stops it)");
-                Console.ReadLine();
+                Console.WriteLine("Stand-in for the central server, listening on " + prefix + " (Ctrl+C stops it)");
+                Thread.Sleep(Timeout.Infinite);
             }
         }
     }
