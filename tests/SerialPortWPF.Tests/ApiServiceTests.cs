@@ -63,8 +63,8 @@ namespace SerialPortWPF.Tests
         public async Task Work_schedule_of_the_centre()
         {
             var rows = await _api.GetWorkScheduleForCentreAsync("C01");
-            Assert.Equal(7, rows.Count);
-            Assert.Contains(rows, r => r.IsCurrentlyActive());
+            Assert.Equal(Enumerable.Range(0, 7), rows.Select(r => r.Jour));
+            Assert.All(rows, r => Assert.Equal("00:00", r.HeureDebut));
         }
 
         [Fact]
