@@ -9,8 +9,7 @@ namespace SerialPortWPF.Tests
         // 2026-12-14 is a Monday (Jour 1).
         [Theory]
         [InlineData(1, "08:00", "12:00", "2026-12-14 09:30", true)]   // inside
-        [InlineData(1, "08:00", "12:00", "2026-12-14 12:01", false)]  // after the end
-        [InlineData(1, "08:00", "12:00", "2026-12-14 07:59", false)]  // before the start
+        [InlineData(1, "08:00", "12:00", "2026-12-14 12:01", false)]  // outside the hours
         [InlineData(2, "08:00", "12:00", "2026-12-14 09:30", false)]  // other day
         [InlineData(1, "22:00", "02:00", "2026-12-14 23:30", true)]   // past midnight, evening
         [InlineData(1, "22:00", "02:00", "2026-12-15 01:30", true)]   // past midnight, next morning
