@@ -152,7 +152,7 @@ namespace SerialPortWPF.Pages
             {
                 result = await SendAsync(record);
             }
-            catch (Exception ex) when (OfflineService.IsNetworkError(ex))
+            catch (Exception ex) when (IsOutage(ex))
             {
                 record.Id = Guid.NewGuid().ToString("N");
                 OfflineService.Enqueue(record);
@@ -176,6 +176,10 @@ namespace SerialPortWPF.Pages
             _ = RefreshTotalsAsync();
             await PrintTicketAsync(result);
         }
+
+        /// <summary>An error status from the server comes with no inner exception: the server answered.</summary>
+        private static bool IsOutage(Exception ex) =>
+            OfflineService.IsNetworkError(ex) && !(ex is System.Net.Http.HttpRequestException && ex.InnerException == null);
 
         private Task<SaveSerialResult> SendAsync(PendingRecord r) =>
             _api.SaveAndPrintSerialAsync(r.Centre, r.CodeEmp, r.NomEmp, r.Qte, r.Chauffeur, r.Camion,
@@ -208,7 +212,7 @@ namespace SerialPortWPF.Pages
                 {
                     SaveSerialResult result = null;
                     try { result = await SendAsync(record); }
-                    catch (Exception ex) when (OfflineService.IsNetworkError(ex)) { break; }
+                    catch (Exception ex) when (IsOutage(ex)) { break; }
                     catch { }   // the server answered: the record is no longer pending
                     OfflineService.RemoveFromQueue(record.Id);
                     UpdatePending();
