@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Security;
 using System.Windows;
 using SerialPortWPF.Services;
 
@@ -10,11 +11,11 @@ namespace SerialPortWPF
         {
             base.OnStartup(e);
 
-            // TLS مبكر (مرة واحدة) + تجاهل شهادة SSL المشكلة للخادم
+            // TLS مبكر (مرة واحدة) + شهادة SSL للخادم تُقبل فقط إن كانت سليمة
             ServicePointManager.SecurityProtocol =
                 SecurityProtocolType.Tls | SecurityProtocolType.Tls11 | SecurityProtocolType.Tls12;
             ServicePointManager.ServerCertificateValidationCallback =
-                (sender, cert, chain, errors) => true;
+                (sender, cert, chain, errors) => errors == SslPolicyErrors.None;
 
             // Keep-Alive + بدون Expect:100-continue
             ServicePointManager.DefaultConnectionLimit = 10;
