@@ -45,7 +45,7 @@ namespace SerialPortWPF.Services
                 UseProxy = false,
                 AllowAutoRedirect = false   // lightest request: no redirect logic
             });
-            _pingHttp.Timeout = Timeout.InfiniteTimeSpan;
+            _pingHttp.Timeout = TimeSpan.FromSeconds(25);   // a hung ping ends, so the next one starts afresh
 
             string apiBase = ConfigurationManager.AppSettings["ApiBaseUrl"] ?? "https://api.example";
             _pingUrl = apiBase.TrimEnd('/') + "/api/uc/Ping";
@@ -201,7 +201,7 @@ namespace SerialPortWPF.Services
 
         public Task<TotalQte> GetTotalQteCentreAsync(string centre) =>
             GetAsync<TotalQte>("api/uc/GetTotalQteCentre", new Dictionary<string, string>
-            { ["date"] = DateTime.Today.ToString("dd/MM/yyyy"), ["centre"] = centre });
+            { ["date"] = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), ["centre"] = centre });
 
         public Task<List<Fournisseur>> GetFournisseurListAsync(string centre) =>
             GetAsync<List<Fournisseur>>("api/uc/GetFournisseurListCentre",
@@ -268,7 +268,7 @@ namespace SerialPortWPF.Services
         public Task<List<DailyDeliveryRow>> GetDailyDeliveryAsync(string centre) =>
             GetAsync<List<DailyDeliveryRow>>("api/uc/GetDailyDelivery", new Dictionary<string, string>
             { ["centre"] = centre,
-              ["date"]   = DateTime.Today.ToString("dd/MM/yyyy") });
+              ["date"]   = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) });
 
         /// <summary>
         /// Server-rendered PDF for today's delivery. Returns the decoded PDF
@@ -281,7 +281,7 @@ namespace SerialPortWPF.Services
                 string url = Url("api/uc/GetDailyDeliveryPdf", new Dictionary<string, string>
                 {
                     ["centre"] = centre,
-                    ["date"]   = DateTime.Today.ToString("dd/MM/yyyy")
+                    ["date"]   = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)
                 });
                 var resp = await _http.GetAsync(url).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
@@ -354,7 +354,7 @@ namespace SerialPortWPF.Services
             GetAsync<bool>("api/uc/SaveStock", new Dictionary<string, string>
             {
                 ["centre"] = centre,
-                ["date"]   = date.ToString("dd/MM/yyyy"),
+                ["date"]   = date.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
                 ["qte"]    = qte.ToString(System.Globalization.CultureInfo.InvariantCulture)
             });
 

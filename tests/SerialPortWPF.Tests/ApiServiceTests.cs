@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Configuration;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -103,6 +104,12 @@ namespace SerialPortWPF.Tests
             Assert.True(IsPdf(Convert.FromBase64String(saved.Pdf)));
 
             Assert.Equal(before + 12345, double.Parse((await _api.GetTotalQteCentreAsync("C01")).Somme));
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("ar-SA");   // a Hijri calendar
+            Task<Models.TotalQte> hijri;
+            try { hijri = _api.GetTotalQteCentreAsync("C01"); }
+            finally { CultureInfo.CurrentCulture = culture; }
+            Assert.Equal(before + 12345, double.Parse((await hijri).Somme));
             Assert.Contains(await _api.GetDailyDeliveryAsync("C01"), r => double.Parse(r.Somme) >= 12345);
             var row = (await _api.GetAnalyseListAsync("C01")).Single(r => r.n_bonc == saved.n_bonc);
             Assert.Equal("F002", row.Matricule_emp);
