@@ -155,7 +155,13 @@ namespace SerialPortWPF.Pages
             catch (Exception ex) when (IsOutage(ex))
             {
                 record.Id = Guid.NewGuid().ToString("N");
-                OfflineService.Enqueue(record);
+                try { OfflineService.Enqueue(record); }
+                catch (Exception qex)
+                {
+                    MessageBox.Show("الخادم غير متاح وتعذر حفظ التسجيل محلياً:\n" + qex.Message, "خطأ",
+                        MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
                 UpdatePending();
                 MessageBox.Show("الخادم غير متاح: حُفظ التسجيل محلياً وسيُرسل عند عودة الاتصال", "تنبيه",
                     MessageBoxButton.OK, MessageBoxImage.Warning);
@@ -218,6 +224,12 @@ namespace SerialPortWPF.Pages
                     UpdatePending();
                     await PrintTicketAsync(result);
                 }
+            }
+            catch (Exception ex)
+            {
+                // the queue file can't be read or written: it stays as it is until the next sync
+                MessageBox.Show("تعذر تحديث طابور الانتظار:\n" + ex.Message, "خطأ",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
             finally
             {

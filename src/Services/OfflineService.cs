@@ -33,20 +33,21 @@ namespace SerialPortWPF.Services
         private const string QueueFile = "pending_queue";
         private const string SettingsFile = "settings";
 
-        private static void Write<T>(string name, T data)
+        // strict: a failure reaches the caller (the queue), else it is ignored (cache, settings).
+        private static void Write<T>(string name, T data, bool strict = false)
         {
             try { File.WriteAllText(CachePath(name), JsonConvert.SerializeObject(data, Formatting.Indented)); }
-            catch { }
+            catch when (!strict) { }
         }
 
-        private static T Read<T>(string name) where T : class
+        private static T Read<T>(string name, bool strict = false) where T : class
         {
             try
             {
                 string p = CachePath(name);
                 return File.Exists(p) ? JsonConvert.DeserializeObject<T>(File.ReadAllText(p)) : null;
             }
-            catch { return null; }
+            catch when (!strict) { return null; }
         }
 
         // ----------------------------------------------------------------
@@ -72,24 +73,25 @@ namespace SerialPortWPF.Services
         // ----------------------------------------------------------------
         public static int PendingCount => LoadQueue().Count;
 
-        public static List<PendingRecord> LoadQueue()
+        public static List<PendingRecord> LoadQueue(bool strict = false)
         {
-            var q = Read<List<PendingRecord>>(QueueFile);
+            var q = Read<List<PendingRecord>>(QueueFile, strict);
             return q ?? new List<PendingRecord>();
         }
 
+        /// <summary>Throws when the queue file can't be read or written: it is then left as it was.</summary>
         public static void Enqueue(PendingRecord record)
         {
-            var q = LoadQueue();
+            var q = LoadQueue(true);
             q.Add(record);
-            Write(QueueFile, q);
+            Write(QueueFile, q, true);
         }
 
         public static void RemoveFromQueue(string id)
         {
-            var q = LoadQueue();
+            var q = LoadQueue(true);
             q.RemoveAll(r => r.Id == id);
-            Write(QueueFile, q);
+            Write(QueueFile, q, true);
         }
 
         public static void ClearQueue() => Write(QueueFile, new List<PendingRecord>());

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Net.Http;
 using SerialPortWPF.Models;
@@ -32,6 +33,33 @@ namespace SerialPortWPF.Tests
 
             OfflineService.RemoveFromQueue(id);
             Assert.Equal(before, OfflineService.PendingCount);
+        }
+
+        [Fact]
+        public void Queue_that_cannot_be_read_or_written_is_kept_and_the_record_refused()
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
+                "IxvetraBascula", "pending_queue.json");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            string saved = File.Exists(path) ? File.ReadAllText(path) : null;
+            const string cutShort = "[{\"Id\":\"a\",\"Qte\":\"120\"";
+            try
+            {
+                File.WriteAllText(path, cutShort);
+                Assert.ThrowsAny<Exception>(() => OfflineService.Enqueue(new PendingRecord { Id = "b" }));
+                Assert.ThrowsAny<Exception>(() => OfflineService.RemoveFromQueue("a"));
+                Assert.Equal(cutShort, File.ReadAllText(path));
+
+                File.Delete(path);
+                Directory.CreateDirectory(path);
+                Assert.ThrowsAny<Exception>(() => OfflineService.Enqueue(new PendingRecord { Id = "b" }));
+            }
+            finally
+            {
+                if (Directory.Exists(path)) Directory.Delete(path);
+                if (saved != null) File.WriteAllText(path, saved);
+                else File.Delete(path);
+            }
         }
 
         [Fact]
