@@ -129,8 +129,8 @@ namespace SerialPortWPF.Services
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Hidden
                 };
-                var p = Process.Start(psi);
-                if (p != null) p.WaitForExit(20000);
+                using (var p = Process.Start(psi))
+                    if (p != null) p.WaitForExit(20000);
                 return true;
             }
             catch { return false; }
@@ -147,10 +147,12 @@ namespace SerialPortWPF.Services
                     UseShellExecute = true,
                     WindowStyle = ProcessWindowStyle.Normal
                 };
-                var p = Process.Start(psi);
-                // Shell print verb is fire-and-forget; at least let it spool.
-                System.Threading.Thread.Sleep(8000);
-                return p != null;
+                using (var p = Process.Start(psi))
+                {
+                    // Shell print verb is fire-and-forget; at least let it spool.
+                    System.Threading.Thread.Sleep(8000);
+                    return p != null;
+                }
             }
             catch { return false; }
         }
@@ -165,8 +167,8 @@ namespace SerialPortWPF.Services
                 CreateNoWindow = true,
                 WindowStyle = ProcessWindowStyle.Hidden
             };
-            var p = Process.Start(psi);
-            if (p != null) p.WaitForExit(timeoutMs);
+            using (var p = Process.Start(psi))
+                if (p != null) p.WaitForExit(timeoutMs);
         }
     }
 }

@@ -93,6 +93,7 @@ namespace SerialPortWPF.Services
                     Thread.Sleep(2000);
                 }
             }
+            ClosePort();   // Dispose may have come while a port was being opened
         }
 
         private bool TryAllPorts()

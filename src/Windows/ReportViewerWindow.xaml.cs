@@ -88,7 +88,11 @@ namespace SerialPortWPF.Windows
                         UseShellExecute = true
                     });
             }
-            catch { }
+            catch (Exception ex)
+            {
+                MessageBox.Show("تعذر فتح التقرير:\n" + ex.Message, "خطأ",
+                    MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
     }
 }
