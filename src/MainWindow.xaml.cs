@@ -1,9 +1,7 @@
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using System.Timers;
 using System.Windows;
-using System.Windows.Controls;
 using System.Windows.Media;
 using SerialPortWPF.Models;
 using SerialPortWPF.Pages;
