@@ -17,7 +17,6 @@ namespace SerialPortWPF
         private readonly System.Windows.Threading.DispatcherTimer _serverTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(15) };
         private readonly System.Windows.Threading.DispatcherTimer _sessionTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(60) };
         private bool _wasServerOnline;
-        private bool _firstPingDone;
         private const int FAILURES_BEFORE_OFFLINE = 3;
         private int _consecutiveFailures;
         private static readonly string APP_VERSION = System.Configuration.ConfigurationManager.AppSettings["AppVersion"] ?? "1.0.0";
@@ -72,7 +71,6 @@ namespace SerialPortWPF
                 _consecutiveFailures = 0;
                 SetServerStatus(true);
                 _wasServerOnline = true;
-                _firstPingDone = true;
                 if (wasOffline) _ = NavigationService.Dashboard?.SyncPendingAsync();
             });
         }
@@ -208,7 +206,6 @@ namespace SerialPortWPF
                     }
                 }
                 _wasServerOnline = ok;
-                _firstPingDone = true;
             }
             catch
             {
@@ -228,7 +225,6 @@ namespace SerialPortWPF
 
         private async void ApplyConnectivityResult(bool ok)
         {
-            _firstPingDone = true;
             if (ok)
             {
                 _consecutiveFailures = 0;
