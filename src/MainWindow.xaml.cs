@@ -295,8 +295,8 @@ namespace SerialPortWPF
                     if (cmpLatest < 0)
                     {
                         TXT_AppVersion.Text = "v" + APP_VERSION + "  🔔";
-                        TXT_AppVersion.Foreground = new System.Windows.Media.SolidColorBrush(
-                            System.Windows.Media.Color.FromRgb(255, 193, 7));
+                        TXT_AppVersion.Foreground = new SolidColorBrush(
+                            Color.FromRgb(255, 193, 7));
                     }
                     return;
                 }
@@ -314,8 +314,8 @@ namespace SerialPortWPF
                 if (cmpLatest < 0)
                 {
                     TXT_AppVersion.Text = "v" + APP_VERSION + "  🔔";
-                    TXT_AppVersion.Foreground = new System.Windows.Media.SolidColorBrush(
-                        System.Windows.Media.Color.FromRgb(255, 193, 7));
+                    TXT_AppVersion.Foreground = new SolidColorBrush(
+                        Color.FromRgb(255, 193, 7));
                     var answer = MessageBox.Show(
                         "يوجد إصدار جديد  (" + info.LatestVersion + ")  متاح!\n\n" +
                         "هل تريد تحديث التطبيق الآن؟",

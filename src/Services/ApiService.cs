@@ -19,13 +19,13 @@ namespace SerialPortWPF.Services
 
         static ApiService()
         {
-            System.Net.ServicePointManager.SecurityProtocol =
-                System.Net.SecurityProtocolType.Tls |
-                System.Net.SecurityProtocolType.Tls11 |
-                System.Net.SecurityProtocolType.Tls12;
+            ServicePointManager.SecurityProtocol =
+                SecurityProtocolType.Tls |
+                SecurityProtocolType.Tls11 |
+                SecurityProtocolType.Tls12;
 
-            System.Net.ServicePointManager.DefaultConnectionLimit = 20;
-            System.Net.ServicePointManager.Expect100Continue = false;
+            ServicePointManager.DefaultConnectionLimit = 20;
+            ServicePointManager.Expect100Continue = false;
             _http = new HttpClient(new HttpClientHandler
             {
                 AllowAutoRedirect = true,
