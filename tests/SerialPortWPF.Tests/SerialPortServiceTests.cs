@@ -50,13 +50,14 @@ namespace SerialPortWPF.Tests
 
                 var values = new BlockingCollection<string>();
                 var connected = new BlockingCollection<bool>();
-                string portName = null;
+                var portNames = new BlockingCollection<string>();
                 service.ValueReceived += values.Add;
                 service.ConnectionChanged += connected.Add;
-                service.PortNameChanged += p => portName = p;
+                service.PortNameChanged += portNames.Add;
                 service.AutoConnect();
 
                 Assert.True(connected.TryTake(out bool up, Wait) && up, "no connection");
+                Assert.True(portNames.TryTake(out string portName, Wait));
                 Assert.Equal(portEnd, portName);
                 Assert.True(values.TryTake(out string first, Wait));
                 Assert.Equal("012345", first);
