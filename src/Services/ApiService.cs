@@ -121,6 +121,10 @@ namespace SerialPortWPF.Services
             return sb.ToString();
         }
 
+        /// <summary>The server's date format: dd/MM/yyyy in the Gregorian calendar, whatever the user's culture.</summary>
+        private static string ServerDate(DateTime date) =>
+            date.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture);
+
         /// <summary>
         /// Raised every time a request SUCCEEDS.
         /// </summary>
@@ -200,7 +204,7 @@ namespace SerialPortWPF.Services
 
         public Task<TotalQte> GetTotalQteCentreAsync(string centre) =>
             GetAsync<TotalQte>("api/uc/GetTotalQteCentre", new Dictionary<string, string>
-            { ["date"] = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture), ["centre"] = centre });
+            { ["date"] = ServerDate(DateTime.Today), ["centre"] = centre });
 
         public Task<List<Fournisseur>> GetFournisseurListAsync(string centre) =>
             GetAsync<List<Fournisseur>>("api/uc/GetFournisseurListCentre",
@@ -267,7 +271,7 @@ namespace SerialPortWPF.Services
         public Task<List<DailyDeliveryRow>> GetDailyDeliveryAsync(string centre) =>
             GetAsync<List<DailyDeliveryRow>>("api/uc/GetDailyDelivery", new Dictionary<string, string>
             { ["centre"] = centre,
-              ["date"]   = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture) });
+              ["date"]   = ServerDate(DateTime.Today) });
 
         /// <summary>
         /// Server-rendered PDF for today's delivery. Returns the decoded PDF
@@ -280,7 +284,7 @@ namespace SerialPortWPF.Services
                 string url = Url("api/uc/GetDailyDeliveryPdf", new Dictionary<string, string>
                 {
                     ["centre"] = centre,
-                    ["date"]   = DateTime.Today.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture)
+                    ["date"]   = ServerDate(DateTime.Today)
                 });
                 var resp = await _http.GetAsync(url).ConfigureAwait(false);
                 if (!resp.IsSuccessStatusCode)
@@ -353,7 +357,7 @@ namespace SerialPortWPF.Services
             GetAsync<bool>("api/uc/SaveStock", new Dictionary<string, string>
             {
                 ["centre"] = centre,
-                ["date"]   = date.ToString("dd/MM/yyyy", System.Globalization.CultureInfo.InvariantCulture),
+                ["date"]   = ServerDate(date),
                 ["qte"]    = qte.ToString(System.Globalization.CultureInfo.InvariantCulture)
             });
 
